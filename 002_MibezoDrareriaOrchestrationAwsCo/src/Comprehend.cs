@@ -1,0 +1,177 @@
+using Amazon.Comprehend;
+using Amazon.Comprehend.Model;
+using Amazon.Runtime;
+using System;
+
+namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
+{
+    [Serializable]
+    public class Comprehend
+    {
+        /// <summary>
+        /// Method to Get Aws Client
+        /// </summary>
+        private static AmazonComprehendClient GetAwsClient(AWSCredentials awscredential, string Region)
+        {
+            // Region must be a system name the SDK recognises; the endpoint is resolved from it
+            // before any request is sent.
+            return new AmazonComprehendClient(awscredential, Amazon.RegionEndpoint.GetBySystemName(Region));
+        }
+
+        /// <summary>
+        /// Method to Get Aws Credentials
+        /// </summary>
+        private static AWSCredentials GetAwsCredentials(string accessKey, string secretKey)
+        {
+            return new BasicAWSCredentials(accessKey, secretKey);
+        }
+
+        public DetectDominantLanguage DetectDominantLanguage(string accessKey, string secretKey, string region, string text)
+        {
+            // Each call builds a fresh client and credentials from the caller's keys, so no state
+            // is kept between calls and different callers can use different accounts or regions.
+            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+
+            DetectDominantLanguageRequest detectDominantLanguage = new DetectDominantLanguageRequest()
+            {
+                Text = text
+            };
+            var returnvalue = comprehendClient.DetectDominantLanguage(detectDominantLanguage);
+            DetectDominantLanguage detectDominantLanguages = new DetectDominantLanguage();
+            // The result array is sized from the service response, so an empty language list gives
+            // a zero-length array rather than null.
+            detectDominantLanguages.Languages = new Language[returnvalue.Languages.Count];
+
+            for (int i = 0; i < detectDominantLanguages.Languages.Length; i++)
+            {
+                detectDominantLanguages.Languages[i] = new Language()
+                {
+                    LanguageCode = returnvalue.Languages[i].LanguageCode,
+                    Score = returnvalue.Languages[i].Score
+                };
+            }
+
+            return detectDominantLanguages;
+        }
+
+        public DetectEntities DetectEntities(string accessKey, string secretKey, string region, string languageCode, string text)
+        {
+            // The language code is passed through unchecked; the service decides whether it is
+            // supported.
+            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            DetectEntitiesRequest req = new DetectEntitiesRequest();
+            req.Text = text;
+            req.LanguageCode = languageCode;
+            var returnvalue = comprehendClient.DetectEntities(req);
+
+            // One Entity is copied per returned entity in the same order, keeping offsets and text
+            // aligned with the service output.
+            DetectEntities detectEntities = new DetectEntities()
+            {
+                Entities = new Entity[returnvalue.Entities.Count]
+            };
+
+            for (int i = 0; i < detectEntities.Entities.Length; i++)
+            {
+                detectEntities.Entities[i] = new Entity()
+                {
+                    BeginOffset = returnvalue.Entities[i].BeginOffset,
+                    Score = returnvalue.Entities[i].Score,
+                    EndOffset = returnvalue.Entities[i].EndOffset,
+                    Text = returnvalue.Entities[i].Text,
+                    Type = returnvalue.Entities[i].Type.Value
+                };
+            }
+
+            return detectEntities;
+
+        }
+
+        public DetectKeyPhrases DetectKeyPhrases(string accessKey, string secretKey, string region, string languageCode, string text)
+        {
+            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            DetectKeyPhrasesRequest detectKeyPhrasesRequest = new DetectKeyPhrasesRequest();
+            detectKeyPhrasesRequest.Text = text;
+            detectKeyPhrasesRequest.LanguageCode = languageCode;
+            DetectKeyPhrasesResponse returnvalue = comprehendClient.DetectKeyPhrases(detectKeyPhrasesRequest);
+
+            DetectKeyPhrases detectKeyPhrases = new DetectKeyPhrases()
+            {
+                KeyPhrases = new Keyphras[returnvalue.KeyPhrases.Count]
+            };
+
+            for (int i = 0; i < detectKeyPhrases.KeyPhrases.Length; i++)
+            {
+                detectKeyPhrases.KeyPhrases[i] = new Keyphras()
+                {
+                    BeginOffset = returnvalue.KeyPhrases[i].BeginOffset,
+                    Score = returnvalue.KeyPhrases[i].Score,
+                    EndOffset = returnvalue.KeyPhrases[i].EndOffset,
+                    Text = returnvalue.KeyPhrases[i].Text
+                };
+            }
+
+            return detectKeyPhrases;
+
+        }
+
+        /// <summary>
+        /// Only one overall sentiment is returned, with four scores copied as given by the service.
+        /// </summary>
+        public DetectSentiment DeteSentiment(string accessKey, string secretKey, string region, string languageCode, string text)
+        {
+            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            DetectSentimentRequest detectSentiment = new DetectSentimentRequest();
+            detectSentiment.Text = text;
+            detectSentiment.LanguageCode = languageCode;
+            DetectSentimentResponse returnvalue = comprehendClient.DetectSentiment(detectSentiment);
+            DetectSentiment detectSentiment1 = new DetectSentiment()
+            {
+                Sentiment = returnvalue.Sentiment.Value,
+                SentimentScore = new Sentimentscore()
+                {
+                    Mixed = returnvalue.SentimentScore.Mixed,
+                    Negative = returnvalue.SentimentScore.Negative,
+                    Neutral = returnvalue.SentimentScore.Neutral,
+                    Positive = returnvalue.SentimentScore.Positive
+                }
+            };
+
+            return detectSentiment1;
+        }
+    }
+
+    /// <summary>
+    /// Result types hold only plain values so they can be returned without exposing SDK response
+    /// objects.
+    /// </summary>
+    public class DetectDominantLanguage
+    {
+        public Language[] Languages { get; set; }
+    }
+
+    public class Language
+    {
+        public string LanguageCode { get; set; }
+        /// <summary>
+        /// Score is the service's confidence for this language, copied without change.
+        /// </summary>
+        public float Score { get; set; }
+    }
+
+    public class DetectEntities
+    {
+        public Entity[] Entities { get; set; }
+    }
+
+    public class DetectKeyPhrases
+    {
+        public Keyphras[] KeyPhrases { get; set; }
+    }
+
+    public class DetectSentiment
+    {
+        public string Sentiment { get; set; }
+        public Sentimentscore SentimentScore { get; set; }
+    }
+}
