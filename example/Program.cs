@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Linq;
+using SelleZo.Sequence.Runtime;
 
 namespace Example
 {
@@ -19,6 +21,7 @@ namespace Example
                     case "comprehend": return AwsVerbs.Comprehend(rest);
                     case "rekognition": return AwsVerbs.Rekognition(rest);
                     case "translate": return AwsVerbs.Translate(rest);
+                    case "jobs": return JobVerbs.Run(rest);
                 }
             }
             catch (Exception ex)
@@ -26,9 +29,16 @@ namespace Example
                 Console.WriteLine(ex.Message);
                 return 1;
             }
-            Console.WriteLine("verbs: comprehend language|entities|keyphrases|sentiment <languageCode> <text>, rekognition <image file>, translate <source> <target> <text>");
+            Console.WriteLine("verbs: comprehend language|entities|keyphrases|sentiment <languageCode> <text>, rekognition <image file>, translate <source> <target> <text>, jobs add|get|list|update|delete ...");
             return 2;
         }
+
+        static WorkflowEngine engine;
+
+        /// <summary>
+        /// The engine built from the example's App.config settings.
+        /// </summary>
+        internal static WorkflowEngine Engine => engine ?? (engine = new WorkflowEngine(ConfigurationManager.AppSettings));
 
         internal static void Print(object value)
         {
