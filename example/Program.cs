@@ -22,6 +22,7 @@ namespace Example
                     case "rekognition": return AwsVerbs.Rekognition(rest);
                     case "translate": return AwsVerbs.Translate(rest);
                     case "jobs": return JobVerbs.Run(rest);
+                    case "sourcecontrol": return SourceControlVerbs.Run();
                 }
             }
             catch (Exception ex)
@@ -29,7 +30,7 @@ namespace Example
                 Console.WriteLine(ex.Message);
                 return 1;
             }
-            Console.WriteLine("verbs: comprehend language|entities|keyphrases|sentiment <languageCode> <text>, rekognition <image file>, translate <source> <target> <text>, jobs add|get|list|update|delete ...");
+            Console.WriteLine("verbs: comprehend language|entities|keyphrases|sentiment <languageCode> <text>, rekognition <image file>, translate <source> <target> <text>, jobs add|get|list|update|delete ..., sourcecontrol (commands on standard input)");
             return 2;
         }
 

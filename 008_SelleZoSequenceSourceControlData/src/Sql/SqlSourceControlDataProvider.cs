@@ -249,6 +249,7 @@ namespace SelleZo.Sequence.SourceControl.Data.Sql
             command.AddInParameter("@workflowElementType", DbType.Guid, workflowElementType);
             command.AddInParameter("@userId", DbType.Int32, userId);
             command.AddInParameter("@versionId", DbType.Int32, versionId);
+            command.AddInParameter("@labelName", DbType.String, labelName);
             command.AddInParameter("@sourceControlTable", DbType.String, string.Format("{0}{1:N}", DataTableDefaultPrefix, workflowId));
             command.AddInParameter("@sourceControlMetaDataTable", DbType.String, string.Format("{0}{1:N}", MetaDataTableDefaultPrefix, workflowId));
 
