@@ -23,6 +23,9 @@ namespace Example
                     case "translate": return AwsVerbs.Translate(rest);
                     case "jobs": return JobVerbs.Run(rest);
                     case "sourcecontrol": return SourceControlVerbs.Run();
+                    case "jobhost": return FileListenerVerbs.JobHost();
+                    case "activity": return FileListenerVerbs.Activity();
+                    case "designer": return FileListenerVerbs.Designer(rest);
                 }
             }
             catch (Exception ex)
@@ -30,7 +33,7 @@ namespace Example
                 Console.WriteLine(ex.Message);
                 return 1;
             }
-            Console.WriteLine("verbs: comprehend language|entities|keyphrases|sentiment <languageCode> <text>, rekognition <image file>, translate <source> <target> <text>, jobs add|get|list|update|delete ..., sourcecontrol (commands on standard input)");
+            Console.WriteLine("verbs: comprehend language|entities|keyphrases|sentiment <languageCode> <text>, rekognition <image file>, translate <source> <target> <text>, jobs add|get|list|update|delete ..., sourcecontrol (commands on standard input), jobhost, activity, designer <connection> <sourcePath> <pattern> <duplicate> <acknowledge>");
             return 2;
         }
 
