@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -54,6 +55,9 @@ namespace Example
             return output.ToString();
         }
 
+        // The helpers below run in the caller's domain: they use System.Net's WebUtility, since
+        // Mono's HttpUtility would put the web configuration system in place of the caller's own.
+
         /// <summary>
         /// The fields a browser would post from the page: inputs with their values and each
         /// select's selected option (its first when none is marked).
@@ -83,7 +87,7 @@ namespace Example
         /// </summary>
         public static Dictionary<string, string> Options(string selectHtml) =>
             Regex.Matches(selectHtml, @"<option\b([^>]*)>(.*?)</option>", RegexOptions.Singleline).Cast<Match>()
-                .ToDictionary(m => Attribute(m.Value, "value"), m => HttpUtility.HtmlDecode(m.Groups[2].Value));
+                .ToDictionary(m => Attribute(m.Value, "value"), m => WebUtility.HtmlDecode(m.Groups[2].Value));
 
         public static string Select(string html, string nameEnd) =>
             Regex.Matches(html, @"<select\b[^>]*>.*?</select>", RegexOptions.Singleline).Cast<Match>().Select(m => m.Value).First(s => Attribute(s, "name").EndsWith(nameEnd));
@@ -91,13 +95,13 @@ namespace Example
         public static string Attribute(string tag, string name)
         {
             var match = Regex.Match(tag, @"\b" + name + @"=""([^""]*)""");
-            return match.Success ? HttpUtility.HtmlDecode(match.Groups[1].Value) : null;
+            return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
         }
 
-        public static string Result(string html) => HttpUtility.HtmlDecode(Regex.Match(html, @"<pre class=""result"">(.*?)</pre>", RegexOptions.Singleline).Groups[1].Value.Trim());
+        public static string Result(string html) => WebUtility.HtmlDecode(Regex.Match(html, @"<pre class=""result"">(.*?)</pre>", RegexOptions.Singleline).Groups[1].Value.Trim());
 
         public static string Encode(IEnumerable<KeyValuePair<string, string>> fields) =>
-            string.Join("&", fields.Select(f => HttpUtility.UrlEncode(f.Key) + "=" + HttpUtility.UrlEncode(f.Value)));
+            string.Join("&", fields.Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value)));
 
         class PostWorkerRequest : SimpleWorkerRequest
         {
