@@ -22,12 +22,17 @@ namespace SelleZo.Sequence.Data
 
         public string ConnectionString { get; }
 
+        /// <summary>
+        /// Seconds a command may run: the setting commandTimeout, 30 when none is given.
+        /// </summary>
+        public int CommandTimeout { get; set; } = 30;
+
         public DbConnection CreateConnection() => new MySqlConnection(ConnectionString);
 
         public DbCommand CreateStoredProcCommand(string name) => CreateCommandByCommandType(CommandType.StoredProcedure, name);
 
         public DbCommand CreateCommandByCommandType(CommandType commandType, string commandText) =>
-            new MySqlCommand { CommandType = commandType, CommandText = commandText };
+            new MySqlCommand { CommandType = commandType, CommandText = commandText, CommandTimeout = CommandTimeout };
 
         public DbParameter CreateInParameter(string name, DbType dbType, object value) =>
             new MySqlParameter { ParameterName = name, DbType = dbType, Direction = ParameterDirection.Input, Value = value ?? System.DBNull.Value };
@@ -72,7 +77,9 @@ namespace SelleZo.Sequence.Data
             var name = config?["connectionStringName"] ?? "Sequence";
             var settings = ConfigurationManager.ConnectionStrings[name]
                 ?? throw new ConfigurationErrorsException("No connection string named '" + name + "' is configured.");
-            return new DataProvider(settings.ConnectionString);
+            var provider = new DataProvider(settings.ConnectionString);
+            if (int.TryParse(config?["commandTimeout"], out var timeout)) provider.CommandTimeout = timeout;
+            return provider;
         }
     }
 

@@ -2,12 +2,20 @@
 // and the design service that hands out edit contexts.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SelleZo.Sequence.Runtime
 {
     public interface IWorkflowDefinitionService
     {
         Workflow GetWorkflow(Guid workflowId);
+        IEnumerable<WorkflowSpace> WorkflowSpaces { get; }
+    }
+
+    public class WorkflowSpace
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
     }
 
     public interface IWorkflowDesignService
@@ -34,6 +42,13 @@ namespace SelleZo.Sequence.Runtime
         }
 
         public Workflow GetWorkflow(Guid workflowId) => workflows.TryGetValue(workflowId, out var workflow) ? workflow : null;
+
+        /// <summary>
+        /// The workflow spaces imported so far, from the platform store.
+        /// </summary>
+        public IEnumerable<WorkflowSpace> WorkflowSpaces =>
+            Deployment.PlatformStore.Of(Engine).Load().Elements("workflowSpace")
+                .Select(w => new WorkflowSpace { Id = (Guid)w.Attribute("id"), Name = (string)w.Attribute("name") }).ToList();
     }
 
     public class WorkflowDesignService : WorkflowEngineService, IWorkflowDesignService

@@ -1,6 +1,6 @@
 // Stand-in for the platform's workflow engine: built from settings, it creates the data providers
 // and engine services that the settings name, by type name and through reflection, and holds the
-// built-in definition and design services.
+// built-in definition, design, deployment and administration services.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -60,6 +60,8 @@ namespace SelleZo.Sequence.Runtime
             this.settings = settings;
             services.Add(new WorkflowDefinitionService());
             services.Add(new WorkflowDesignService());
+            services.Add(new Deployment.DeploymentService());
+            services.Add(new Administration.AdministrationService());
             foreach (var key in settings.AllKeys.Where(k => k.StartsWith(ServicePrefix, StringComparison.Ordinal)))
             {
                 services.Add((WorkflowEngineService)CreateInstance(settings[key]));
