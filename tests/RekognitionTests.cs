@@ -35,7 +35,7 @@ namespace Enterprise.Tests
             Assert.Equal("WORLD", (string)detections[2]["DetectedText"]);
             Assert.Equal(0, (int)detections[2]["ParentId"]);
             Assert.Equal(200, (int)json["HttpStatusCode"]);
-            Assert.NotNull(json["ResponseMetadata"]);
+            Assert.NotEmpty((string)json["ResponseMetadata"]["RequestId"]);
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace Amazon.Rekognition
                 .Select(c => new { Line = c[1] + "." + c[2] + "." + c[3] + "." + c[4], Text = c[11].Trim(), Conf = float.Parse(c[10], CultureInfo.InvariantCulture) })
                 .ToList();
             var lines = words.GroupBy(w => w.Line).ToList();
-            var response = new DetectTextResponse { HttpStatusCode = System.Net.HttpStatusCode.OK };
+            var response = new DetectTextResponse { HttpStatusCode = System.Net.HttpStatusCode.OK, ResponseMetadata = new ResponseMetadata { RequestId = Guid.NewGuid().ToString() } };
             int lineId = 0, wordId = lines.Count;
             foreach (var line in lines)
             {
