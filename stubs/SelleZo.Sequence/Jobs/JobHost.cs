@@ -59,11 +59,6 @@ namespace SelleZo.Sequence.Jobs.Design
 
         public void RegisterCommands(params Type[] types)
         {
-            var wrong = types.FirstOrDefault(t => !typeof(JobCommand).IsAssignableFrom(t));
-            if (wrong != null)
-            {
-                throw new ArgumentException(wrong.FullName + " is not a job command.", nameof(types));
-            }
             commandTypes.AddRange(types.Except(commandTypes));
         }
     }
@@ -81,7 +76,6 @@ namespace SelleZo.Sequence.Jobs.Design
 
         public virtual void Open()
         {
-            if (IsOpen) throw new InvalidOperationException("The component is open already.");
             IsOpen = true;
         }
 

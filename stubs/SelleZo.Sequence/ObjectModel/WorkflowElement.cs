@@ -149,12 +149,6 @@ namespace SelleZo.Sequence
         {
             while (Count > 0) RemoveItem(Count - 1);
         }
-
-        protected override void SetItem(int index, T item)
-        {
-            RemoveItem(index);
-            InsertItem(index, item);
-        }
     }
 
     public class ActivityCollection : WorkflowElementCollection<Activity>

@@ -51,13 +51,12 @@ namespace SelleZo.Sequence.Serialization
         }
 
         /// <summary>
-        /// A collection that compares its items with a comparer of its own names that comparer's type.
+        /// The stand-in's collections compare their items by reference: none has a comparer of its own.
         /// </summary>
         protected bool TryGetEqualityComparer(object value, out string comparerType)
         {
-            var comparer = value?.GetType().GetProperty("EqualityComparer")?.GetValue(value);
-            comparerType = comparer?.GetType().AssemblyQualifiedName;
-            return comparerType != null;
+            comparerType = null;
+            return false;
         }
 
         public WorkflowElement Deserialize(XmlReader reader) => FromXml((XElement)XNode.ReadFrom(reader));
