@@ -188,6 +188,7 @@ namespace Enterprise.Tests
         {
             service.CheckIn(workflow, 1, null, null, false);
             service.CheckIn(approve, 1, null, null, false);
+            service.CheckIn(approveForm, 1, null, null, false);
             service.CheckOut(workflow, 1, false);
             Edit(workflow, () => workflow.Activities.Add(new Activity { Name = "added" }));
             Edit(workflow, () => workflow.Activities.Remove(approve));
@@ -195,6 +196,7 @@ namespace Enterprise.Tests
             service.UndoCheckOut(workflow, 1, true);
 
             Assert.Equal(new[] { "review", "approve" }, workflow.Activities.Select(a => a.Name));
+            Assert.Equal(new[] { approveForm }, workflow.Forms);
             Assert.Equal(approveForm, ((FormActivity)workflow.GetActivity(approve.Id)).Form);
             Assert.Empty(service.GetCheckedoutByUser(workflow, 1));
         }

@@ -978,7 +978,7 @@ namespace SelleZo.Sequence.SourceControl
                 {
                     elementType = WfUtil.GetFormTypeId(form);
                     elementKey = form.Id.ToString() + elementType;
-                    if (statuses.ContainsKey(elementKey) && statuses[elementKey].IsCheckedOut)
+                    if (statuses.ContainsKey(elementKey))
                     {
                         if (statuses[elementKey].IsCheckedOut)
                         {
