@@ -11,13 +11,12 @@ namespace SelleZo.Sequence.Files.Transfer
     {
         public const string SettingPrefix = "fileTransferConnection:";
 
-        public string Name { get; private set; }
         public string ConnectionType { get; private set; }
 
         public static bool TryGetConnection(Control control, string name, out FileTransferConnectionDefinition connection)
         {
             var type = WebConfigurationManager.AppSettings[SettingPrefix + name];
-            connection = type == null ? null : new FileTransferConnectionDefinition { Name = name, ConnectionType = type };
+            connection = type == null ? null : new FileTransferConnectionDefinition { ConnectionType = type };
             return connection != null;
         }
     }
