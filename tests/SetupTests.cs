@@ -181,10 +181,17 @@ namespace Enterprise.Tests
         public void CloseButtonClosesTheWindowWithoutAskingOnceTheInstallHasEnded()
         {
             var confirmation = true;
+            var inside = false;
 
-            var messages = RunSetup(Manifest(true), form => confirmation = form.ShowCloseConfirmation);
+            var messages = RunSetup(Manifest(true), form =>
+            {
+                confirmation = form.ShowCloseConfirmation;
+                var close = All(form).OfType<Button>().Single(b => b.Text == "Close");
+                inside = form.ClientRectangle.Contains(form.RectangleToClient(close.RectangleToScreen(close.ClientRectangle)));
+            });
 
             Assert.False(confirmation);
+            Assert.True(inside, "the Close button lies outside the window");
             Assert.Equal(new[] { "" }, messages);
         }
     }

@@ -27,10 +27,11 @@ namespace SelleZo.Drareria.Setup
             ListComponents = DrareriaSetupManifest.Load(manifestPath).Components;
 
             Text = "Setup";
-            ClientSize = new System.Drawing.Size(618, 344);
+            AutoSize = true;
+            AutoSizeMode = AutoSizeMode.GrowAndShrink;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
-            Controls.Add(new Progress { Dock = DockStyle.Fill });
+            Controls.Add(new Progress());
         }
 
         public SequencePrincipal User { get; }

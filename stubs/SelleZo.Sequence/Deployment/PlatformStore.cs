@@ -1,5 +1,6 @@
 // Stand-in for the platform's own storage of workflow spaces and categories: one XML file whose
-// path the engine settings give (sequenceStore), so that later runs see what earlier ones made.
+// path the engine settings give (sequenceStore, absolute or relative to the program's folder), so that
+// later runs see what earlier ones made.
 using System;
 using System.IO;
 using System.Linq;
@@ -26,7 +27,7 @@ namespace SelleZo.Sequence.Deployment
             {
                 throw new InvalidOperationException("The setting " + Setting + " names no store file.");
             }
-            return new PlatformStore(path);
+            return new PlatformStore(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
         }
 
         internal XElement Load() => File.Exists(path) ? XElement.Load(path) : new XElement("store");
