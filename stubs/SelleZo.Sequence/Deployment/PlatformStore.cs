@@ -34,7 +34,7 @@ namespace SelleZo.Sequence.Deployment
 
         internal void Save(XElement store)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             store.Save(path);
         }
 
