@@ -97,7 +97,7 @@ namespace SelleZo.Drareria.Setup.Controls
 
                     // An activity-only component copies only its ActivityTemplate and
                     // DiagramTemplate folders into the shared System template folders. A missing
-                    // source folder is logged here before the copy is attempted.
+                    // source folder is logged and its copy skipped.
                     if (item.ActivityOnly)
                     {
                         string templateActivityPath = Path.Combine(basePath, Path.Combine( item.Component.TemplateActivities.Location , "ActivityTemplate"));
@@ -108,9 +108,11 @@ namespace SelleZo.Drareria.Setup.Controls
                         {
                             bcg.ReportProgress(100, "Failed to install Template Diagram for " + item.Name + ". Source Directory \"" + templateActivityPath + "\" for diagram template does not exists.");
                         }
-                        
-                        bcg.ReportProgress(100, "Copying templateActivity files");
-                        CopyDirectoryContent(templateActivityPath, activityTemplatePath, bcg);
+                        else
+                        {
+                            bcg.ReportProgress(100, "Copying templateActivity files");
+                            CopyDirectoryContent(templateActivityPath, activityTemplatePath, bcg);
+                        }
 
                         templateActivityPath = Path.Combine(basePath, Path.Combine(item.Component.TemplateActivities.Location, "DiagramTemplate"));
 
@@ -120,9 +122,11 @@ namespace SelleZo.Drareria.Setup.Controls
                         {
                             bcg.ReportProgress(100, "Source Directory \"" + templateActivityPath + "\" for diagram template does not exists. Failed to install template Daigram for " + item.Name);
                         }
-                        
-                        bcg.ReportProgress(100, "Copying templateDiagram files");
-                        CopyDirectoryContent(templateActivityPath, diagramTemplatePath, bcg);
+                        else
+                        {
+                            bcg.ReportProgress(100, "Copying templateDiagram files");
+                            CopyDirectoryContent(templateActivityPath, diagramTemplatePath, bcg);
+                        }
                     }
                     else
                     {
@@ -298,10 +302,12 @@ namespace SelleZo.Drareria.Setup.Controls
                         // The category is read again one second after it is added. The "created"
                         // line is logged only if that read returns a row.
                         Thread.Sleep(1000);
-                        cat = administrationService.GetCategory(item.Component.Category.CategoryId);
-                        if (cat.Read())
+                        using (cat = administrationService.GetCategory(item.Component.Category.CategoryId))
                         {
-                            bcg.ReportProgress(100, "Category " + item.Component.Category.Name + " created on the server.");
+                            if (cat.Read())
+                            {
+                                bcg.ReportProgress(100, "Category " + item.Component.Category.Name + " created on the server.");
+                            }
                         }
                     }
                     else
