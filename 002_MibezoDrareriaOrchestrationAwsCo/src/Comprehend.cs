@@ -30,7 +30,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
         {
             // Each call builds a fresh client and credentials from the caller's keys, so no state
             // is kept between calls and different callers can use different accounts or regions.
-            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            using AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
 
             DetectDominantLanguageRequest detectDominantLanguage = new DetectDominantLanguageRequest()
             {
@@ -58,7 +58,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
         {
             // The language code is passed through unchecked; the service decides whether it is
             // supported.
-            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            using AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
             DetectEntitiesRequest req = new DetectEntitiesRequest();
             req.Text = text;
             req.LanguageCode = languageCode;
@@ -89,7 +89,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
 
         public DetectKeyPhrases DetectKeyPhrases(string accessKey, string secretKey, string region, string languageCode, string text)
         {
-            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            using AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
             DetectKeyPhrasesRequest detectKeyPhrasesRequest = new DetectKeyPhrasesRequest();
             detectKeyPhrasesRequest.Text = text;
             detectKeyPhrasesRequest.LanguageCode = languageCode;
@@ -120,7 +120,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
         /// </summary>
         public DetectSentiment DeteSentiment(string accessKey, string secretKey, string region, string languageCode, string text)
         {
-            AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
+            using AmazonComprehendClient comprehendClient = GetAwsClient(GetAwsCredentials(accessKey, secretKey), region);
             DetectSentimentRequest detectSentiment = new DetectSentimentRequest();
             detectSentiment.Text = text;
             detectSentiment.LanguageCode = languageCode;

@@ -9,7 +9,7 @@ using Amazon.Runtime;
 
 namespace Amazon.Comprehend
 {
-    public class AmazonComprehendClient
+    public class AmazonComprehendClient : IDisposable
     {
         static readonly Dictionary<string, string[]> StopWords = new Dictionary<string, string[]>
         {
@@ -23,6 +23,11 @@ namespace Amazon.Comprehend
         static readonly string[] Months = { "january", "february", "march", "april", "may", "june", "july", "august", "september", "october", "november", "december" };
 
         public AmazonComprehendClient(AWSCredentials credentials, RegionEndpoint region)
+        {
+        }
+
+        // Disposable as the service client is; the stand-in holds no connection to release.
+        public void Dispose()
         {
         }
 
