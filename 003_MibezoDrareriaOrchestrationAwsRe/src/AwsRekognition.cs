@@ -15,7 +15,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Rekognition
     {
         /// <summary>
         /// Region must be a system name such as "us-east-1". A new client is built on every call
-        /// and never disposed.
+        /// and disposed when the call ends.
         /// </summary>
         static AmazonRekognitionClient GetAwsClient(AWSCredentials creds,string Region) {
             return new AmazonRekognitionClient(creds, RegionEndpoint.GetBySystemName(Region));
@@ -47,7 +47,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Rekognition
             {
                 throw new ArgumentNullException("Parameter region can not be null");
             }
-            var client = GetAwsClient(GetAwsCredentials(accessKey, secretKey),region);
+            using var client = GetAwsClient(GetAwsCredentials(accessKey, secretKey),region);
             var request = new DetectTextRequest()
             {
                 Image = new Image() { Bytes = new MemoryStream(image) },

@@ -19,9 +19,14 @@ namespace Amazon.Rekognition
         public TextTypes(string value) : base(value) { }
     }
 
-    public class AmazonRekognitionClient
+    public class AmazonRekognitionClient : IDisposable
     {
         public AmazonRekognitionClient(AWSCredentials credentials, RegionEndpoint region)
+        {
+        }
+
+        // Disposable as the service client is; the stand-in holds no connection to release.
+        public void Dispose()
         {
         }
 
