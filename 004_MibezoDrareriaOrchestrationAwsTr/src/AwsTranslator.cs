@@ -25,7 +25,7 @@ namespace Mibezo.Drareria.Orchestration.Aws.Translator
             var awsCredentials = GetAwsCredentials(accessKey, secretKey);
             // A new client is built on every call from the keys and region passed in, so calls may
             // use different accounts or regions and the class keeps no state between them.
-            var awsClient = GetAwsClient(awsCredentials, region);
+            using var awsClient = GetAwsClient(awsCredentials, region);
             var translateTextRequest = new TranslateTextRequest
             {
                 SourceLanguageCode = sourceLanguage,

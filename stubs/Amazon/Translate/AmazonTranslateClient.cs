@@ -7,9 +7,14 @@ using Amazon.Translate.Model;
 
 namespace Amazon.Translate
 {
-    public class AmazonTranslateClient
+    public class AmazonTranslateClient : System.IDisposable
     {
         public AmazonTranslateClient(AWSCredentials credentials, RegionEndpoint region)
+        {
+        }
+
+        // Disposable as the service client is; the stand-in holds no connection to release.
+        public void Dispose()
         {
         }
 
