@@ -173,7 +173,7 @@ namespace SelleZo.Drareria.Setup.Controls
                             xml = doc.OuterXml;
 
                             bcg.ReportProgress(100, "Generating definition for " + workflow.ZipFileName);
-                            importDef = (ImportDefinitions)deploymentService.CreateImportDefinitions(xml, path, form.SharedResourcesPath, importType); 
+                            importDef = deploymentService.CreateImportDefinitions(xml, path, form.SharedResourcesPath, importType); 
 
                             // Job host mapping has to be set on the definitions before Import, so
                             // every job targets the host chosen on the form.
@@ -274,9 +274,9 @@ namespace SelleZo.Drareria.Setup.Controls
             }
 
             bcg.ReportProgress(100, jobHostMap.Count.ToString() + " JobHostMappingCollection Found.");
-            foreach (JobHostMapping mapp in jobHostMap)
+            foreach (JobHostMapping mapping in jobHostMap)
             {
-                mapp.TargetJobHostName = form.JobsHost.FldName;
+                mapping.TargetJobHostName = form.JobsHost.FldName;
             }
 
             definition.SetJobHostMappings(jobHostMap);
@@ -288,12 +288,11 @@ namespace SelleZo.Drareria.Setup.Controls
         /// </summary>
         private void ManageCategory(IAdministrationService administrationService, BackgroundWorker bcg, DrareriaComponentDesign item, DrareriaWorkflow workflow)
         {
-            IDataReader reader = null;
             IDataReader cat = null;
             DataTable catDataTable = null;
             try
             {
-                using (reader = cat = administrationService.GetCategory(item.Component.Category.CategoryId))
+                using (cat = administrationService.GetCategory(item.Component.Category.CategoryId))
                 {
                     if (!cat.Read())
                     {
@@ -317,7 +316,7 @@ namespace SelleZo.Drareria.Setup.Controls
                 }
 
                 catDataTable = new DataTable();
-                using (reader = cat = administrationService.GetCategorySubTree(form.User.UserId, item.Component.Category.CategoryId, true))
+                using (cat = administrationService.GetCategorySubTree(form.User.UserId, item.Component.Category.CategoryId, true))
                 {
                     catDataTable.Load(cat);
                 }
@@ -346,14 +345,14 @@ namespace SelleZo.Drareria.Setup.Controls
         /// target. Files that sit directly in src are not copied, and a subdirectory's files are
         /// copied before recursing into its children.
         /// </summary>
-        private void CopyDirectoryContent(string src, string activityTemplatePath, BackgroundWorker bcg)
+        private void CopyDirectoryContent(string src, string destinationPath, BackgroundWorker bcg)
         {
             
             DirectoryInfo dir = new DirectoryInfo(src);
             bcg.ReportProgress(100, "Copying file from " + src);
             foreach (var subDir in dir.GetDirectories())
             {
-                var destinationSubDir = Path.Combine((activityTemplatePath), subDir.Name);
+                var destinationSubDir = Path.Combine(destinationPath, subDir.Name);
                 if (!Directory.Exists(destinationSubDir))
                 {
                     Directory.CreateDirectory(destinationSubDir);
