@@ -36,18 +36,18 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
             {
                 Text = text
             };
-            var returnvalue = comprehendClient.DetectDominantLanguage(detectDominantLanguage);
+            var response = comprehendClient.DetectDominantLanguage(detectDominantLanguage);
             DetectDominantLanguage detectDominantLanguages = new DetectDominantLanguage();
             // The result array is sized from the service response, so an empty language list gives
             // a zero-length array rather than null.
-            detectDominantLanguages.Languages = new Language[returnvalue.Languages.Count];
+            detectDominantLanguages.Languages = new Language[response.Languages.Count];
 
             for (int i = 0; i < detectDominantLanguages.Languages.Length; i++)
             {
                 detectDominantLanguages.Languages[i] = new Language()
                 {
-                    LanguageCode = returnvalue.Languages[i].LanguageCode,
-                    Score = returnvalue.Languages[i].Score
+                    LanguageCode = response.Languages[i].LanguageCode,
+                    Score = response.Languages[i].Score
                 };
             }
 
@@ -62,24 +62,24 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
             DetectEntitiesRequest req = new DetectEntitiesRequest();
             req.Text = text;
             req.LanguageCode = languageCode;
-            var returnvalue = comprehendClient.DetectEntities(req);
+            var response = comprehendClient.DetectEntities(req);
 
             // One Entity is copied per returned entity in the same order, keeping offsets and text
             // aligned with the service output.
             DetectEntities detectEntities = new DetectEntities()
             {
-                Entities = new Entity[returnvalue.Entities.Count]
+                Entities = new Entity[response.Entities.Count]
             };
 
             for (int i = 0; i < detectEntities.Entities.Length; i++)
             {
                 detectEntities.Entities[i] = new Entity()
                 {
-                    BeginOffset = returnvalue.Entities[i].BeginOffset,
-                    Score = returnvalue.Entities[i].Score,
-                    EndOffset = returnvalue.Entities[i].EndOffset,
-                    Text = returnvalue.Entities[i].Text,
-                    Type = returnvalue.Entities[i].Type.Value
+                    BeginOffset = response.Entities[i].BeginOffset,
+                    Score = response.Entities[i].Score,
+                    EndOffset = response.Entities[i].EndOffset,
+                    Text = response.Entities[i].Text,
+                    Type = response.Entities[i].Type.Value
                 };
             }
 
@@ -93,21 +93,21 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
             DetectKeyPhrasesRequest detectKeyPhrasesRequest = new DetectKeyPhrasesRequest();
             detectKeyPhrasesRequest.Text = text;
             detectKeyPhrasesRequest.LanguageCode = languageCode;
-            DetectKeyPhrasesResponse returnvalue = comprehendClient.DetectKeyPhrases(detectKeyPhrasesRequest);
+            DetectKeyPhrasesResponse response = comprehendClient.DetectKeyPhrases(detectKeyPhrasesRequest);
 
             DetectKeyPhrases detectKeyPhrases = new DetectKeyPhrases()
             {
-                KeyPhrases = new Keyphras[returnvalue.KeyPhrases.Count]
+                KeyPhrases = new Keyphras[response.KeyPhrases.Count]
             };
 
             for (int i = 0; i < detectKeyPhrases.KeyPhrases.Length; i++)
             {
                 detectKeyPhrases.KeyPhrases[i] = new Keyphras()
                 {
-                    BeginOffset = returnvalue.KeyPhrases[i].BeginOffset,
-                    Score = returnvalue.KeyPhrases[i].Score,
-                    EndOffset = returnvalue.KeyPhrases[i].EndOffset,
-                    Text = returnvalue.KeyPhrases[i].Text
+                    BeginOffset = response.KeyPhrases[i].BeginOffset,
+                    Score = response.KeyPhrases[i].Score,
+                    EndOffset = response.KeyPhrases[i].EndOffset,
+                    Text = response.KeyPhrases[i].Text
                 };
             }
 
@@ -124,20 +124,18 @@ namespace Mibezo.Drareria.Orchestration.Aws.Comprehend
             DetectSentimentRequest detectSentiment = new DetectSentimentRequest();
             detectSentiment.Text = text;
             detectSentiment.LanguageCode = languageCode;
-            DetectSentimentResponse returnvalue = comprehendClient.DetectSentiment(detectSentiment);
-            DetectSentiment detectSentiment1 = new DetectSentiment()
+            DetectSentimentResponse response = comprehendClient.DetectSentiment(detectSentiment);
+            return new DetectSentiment()
             {
-                Sentiment = returnvalue.Sentiment.Value,
+                Sentiment = response.Sentiment.Value,
                 SentimentScore = new Sentimentscore()
                 {
-                    Mixed = returnvalue.SentimentScore.Mixed,
-                    Negative = returnvalue.SentimentScore.Negative,
-                    Neutral = returnvalue.SentimentScore.Neutral,
-                    Positive = returnvalue.SentimentScore.Positive
+                    Mixed = response.SentimentScore.Mixed,
+                    Negative = response.SentimentScore.Negative,
+                    Neutral = response.SentimentScore.Neutral,
+                    Positive = response.SentimentScore.Positive
                 }
             };
-
-            return detectSentiment1;
         }
     }
 
