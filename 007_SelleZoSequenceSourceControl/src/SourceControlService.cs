@@ -794,8 +794,7 @@ namespace SelleZo.Sequence.SourceControl
         /// </summary>
         public IEnumerable<SourceControlWorkflowItem> GetCanGetVersionRecursive(Workflow workflow, int userId)
         {
-            var statuses = Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetCanGetVersionByUser(workflow.Id, userId).Values;
-            return statuses;
+            return Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetCanGetVersionByUser(workflow.Id, userId).Values;
         }
 
         public IEnumerable<SourceControlVersion> GetVersions(Guid workflowId, WorkflowElement workflowElement)
@@ -871,7 +870,7 @@ namespace SelleZo.Sequence.SourceControl
         /// </summary>
         protected void service_WorkflowEditContextCreated(object sender, WorkflowContextEventArgs e)
         {
-            WorkflowEditContext context = (WorkflowEditContext)e.Context;
+            WorkflowEditContext context = e.Context;
             context.WorkflowElementChanging += new EventHandler<WorkflowElementChangingEventArgs>(context_WorkflowElementChanging);
             context.WorkflowElementChanged += new EventHandler<WorkflowElementChangedEventArgs>(context_WorkflowElementChanged);
             context.ChangesSaved += new EventHandler<WorkflowEditContextChangesSavedEventArgs>(context_ChangesSaved);
@@ -1102,20 +1101,17 @@ namespace SelleZo.Sequence.SourceControl
 
         private IEnumerable<SourceControlVersion> GetVersions(Guid workflowId, Workflow workflow)
         {
-            var versions = Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetVersions(workflowId, workflow.Id, WfUtil.GetWorkflowTypeId(workflow));
-            return versions;
+            return Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetVersions(workflowId, workflow.Id, WfUtil.GetWorkflowTypeId(workflow));
         }
 
         private IEnumerable<SourceControlVersion> GetVersions(Guid workflowId, Activity activity)
         {
-            var versions = Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetVersions(workflowId, activity.Id, WfUtil.GetActivityTypeId(activity));
-            return versions;
+            return Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetVersions(workflowId, activity.Id, WfUtil.GetActivityTypeId(activity));
         }
 
         private IEnumerable<SourceControlVersion> GetVersions(Guid workflowId, Form form)
         {
-            var versions = Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetVersions(workflowId, form.Id, WfUtil.GetFormTypeId(form));
-            return versions;
+            return Engine.GetDataProviderWithCheck<ISourceControlDataProvider>().GetVersions(workflowId, form.Id, WfUtil.GetFormTypeId(form));
         }
         
         /// <summary>

@@ -19,7 +19,7 @@ namespace SelleZo.Sequence.SourceControl
 			{
 				if (!(value is FormCollection || value is ActivityCollection))
 				{
-					var comparerType = default(string);
+					string comparerType;
 					if (this.TryGetEqualityComparer(value, out comparerType))
 					{
 						writer.WriteAttributeString("equalityComparer", comparerType);
