@@ -390,16 +390,16 @@ namespace SelleZo.Drareria.Setup.Controls
             {
                 // On failure, a red panel covers the bar's area and the bar is hidden, so the
                 // failure stays visible.
-                Panel panel1 = new Panel();
-                panel1.Visible = true;
-                panel1.Location = progressBar1.Location;
-                panel1.Size = progressBar1.Size;
-                panel1.BackColor = Color.Red;
-                panel1.ForeColor = Color.Red;
+                Panel errorPanel = new Panel();
+                errorPanel.Visible = true;
+                errorPanel.Location = progressBar1.Location;
+                errorPanel.Size = progressBar1.Size;
+                errorPanel.BackColor = Color.Red;
+                errorPanel.ForeColor = Color.Red;
 
                 progressBar1.Visible = false;
 
-                this.Controls.Add(panel1);
+                this.Controls.Add(errorPanel);
                 form.ShowCloseConfirmation = false;
                 // The worker's exception is rethrown here on the UI thread after the red panel is
                 // shown.
